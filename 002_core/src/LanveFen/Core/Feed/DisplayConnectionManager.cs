@@ -107,7 +107,7 @@ public sealed class DisplayConnectionManager : IAsyncDisposable
         if (!Running) return;
         var b = _bridge.State.Value;
         var c = _cloud.State.Value;
-        Transport.Value = b == FeedState.Connected ? Feed.Transport.Bridge
+        Transport.Value = b == FeedState.Connected ? Feed.Transport.Local
             : c == FeedState.Connected ? Feed.Transport.Cloud
             : Feed.Transport.None;
 

@@ -16,7 +16,7 @@ public interface ICloudDisplayFeed
 public interface ILocalDisplayFeed
 {
     StateCell<FeedState> State { get; }
-    StateCell<IReadOnlyList<string>> Lines { get; }
+    StateCell<IReadOnlyList<string>?> Lines { get; }
     void Connect(BridgeEndpoint endpoint);
     void Disconnect();
 }
