@@ -16,10 +16,12 @@ using Microsoft.AspNetCore.Server.Kestrel.Core;
 namespace HardwareBridge;
 
 public sealed record BridgeOptions(int LocalPort = 9100, int LanPort = 9101, int RelayPort = 9200,
-    string LanAddress = "0.0.0.0", string? Pin = null, int MaxWrongPins = 5);
+    string LanAddress = "0.0.0.0");
 
 public sealed class BridgeServer : IAsyncDisposable
 {
+    private const int MaxWrongPins = 5;
+
     private readonly WebApplication _app;
     private readonly ConcurrentDictionary<string, byte> _tokens = new();
     private readonly ConcurrentDictionary<Channel<string>, byte> _streams = new();
@@ -30,7 +32,7 @@ public sealed class BridgeServer : IAsyncDisposable
     private BridgeServer(BridgeOptions o)
     {
         Options = o;
-        Pin = o.Pin ?? RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
+        Pin = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
         var cert = SelfSigned();
         Fingerprint = Convert.ToHexString(SHA256.HashData(cert.RawData));
 
@@ -85,7 +87,7 @@ public sealed class BridgeServer : IAsyncDisposable
     private async Task<IResult> Pair(HttpRequest req)
     {
         if (!req.IsHttps) return Results.NotFound();
-        if (Volatile.Read(ref _wrongPins) >= Options.MaxWrongPins) return Results.StatusCode(429);
+        if (Volatile.Read(ref _wrongPins) >= MaxWrongPins) return Results.StatusCode(429);
         if (Field(await JsonDocument.ParseAsync(req.Body), "pin") != Pin)
         {
             Interlocked.Increment(ref _wrongPins);
@@ -135,8 +137,9 @@ public sealed class BridgeServer : IAsyncDisposable
         var cloud = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { type = "customer.display", lines }));
         foreach (var (ws, loc) in _relay)
         {
-            if (loc.Length > 0 && loc == location)
-                await ws.SendAsync(cloud, WebSocketMessageType.Text, true, ctx.RequestAborted);
+            if (loc.Length == 0 || loc != location) continue;
+            try { await ws.SendAsync(cloud, WebSocketMessageType.Text, true, ctx.RequestAborted); }
+            catch (WebSocketException) { _relay.TryRemove(ws, out _); }   // a subscriber that just left
         }
     }
 

@@ -12,7 +12,7 @@ namespace Garvora.Auth
     /// <summary>Signs the flow's e-mail in through <see cref="AuthServices"/> for one platform.</summary>
     public sealed class AuthServicesSignInBackend(AuthServices auth, string platform)
     {
-        public string Platform { get; } = platform;
+        private readonly string _platform = platform;   // the maker's service tags the session with it; the stand-in keeps none
 
         public Task SignInAsync(string email, string? password, CancellationToken ct = default) => auth.SignInAsync(email, ct);
     }

@@ -39,7 +39,6 @@ public static class LanHttp
 public sealed class LanCertChangedException(string pinned, string presented)
     : Exception($"The bridge's certificate changed (expected {pinned}, got {presented}).")
 {
-    public string Pinned { get; } = pinned;
     public string Presented { get; } = presented;
 }
 
