@@ -34,7 +34,7 @@ public sealed class PairView : System.Windows.Controls.UserControl, IDisposable
         stack.Children.Add(Kit.Text(DisplayStrings.PairHint, "Garvora.Text.Body", 8));
 
         _host = Field(DisplayStrings.BridgeHostLabel, bridge?.Host ?? "", "cd-bridge-host");
-        _port = Field(DisplayStrings.BridgePortLabel, (bridge?.Port ?? 9101).ToString(CultureInfo.InvariantCulture), "cd-bridge-port");
+        _port = Field(DisplayStrings.BridgePortLabel, (bridge?.Port ?? DisplayPrefs.DefaultBridgePort).ToString(CultureInfo.InvariantCulture), "cd-bridge-port");
         _port.PreviewTextInput += (_, e) => e.Handled = !e.Text.All(char.IsAsciiDigit);
         _pin = new PasswordBox { MaxLength = 6, MinHeight = 36, Margin = new Thickness(0, 4, 0, 0) }.TestId("cd-bridge-pin");
         AutomationProperties.SetName(_pin, DisplayStrings.PinLabel);
@@ -120,7 +120,7 @@ public sealed class PairView : System.Windows.Controls.UserControl, IDisposable
     private void Pair()
     {
         if (!_action.IsEnabled) return;
-        var port = int.TryParse(_port.Text, out var p) && p is > 0 and < 65536 ? p : 9101;
+        var port = int.TryParse(_port.Text, out var p) && p is > 0 and < 65536 ? p : DisplayPrefs.DefaultBridgePort;
         _model.PairBridge(_host.Text.Trim(), port, _pin.Password);
     }
 

@@ -1,5 +1,6 @@
 namespace LanveFen.Bridge;
 
+using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
@@ -29,9 +30,9 @@ public sealed class BridgePairingClient(Func<string, HttpClient>? clientFor = nu
                 body.ToJsonString(), Encoding.UTF8, "application/json");
             using var resp = await http.PostAsync(baseUrl + "/pair", content, ct)
                 .ConfigureAwait(false);
-            if ((int)resp.StatusCode == 403)
+            if (resp.StatusCode == HttpStatusCode.Forbidden)
                 return new LanPairOutcome<BridgeConfig>.InvalidPin();
-            if ((int)resp.StatusCode == 429)
+            if (resp.StatusCode == HttpStatusCode.TooManyRequests)
                 return new LanPairOutcome<BridgeConfig>.RateLimited();
             if (!resp.IsSuccessStatusCode)
                 return new LanPairOutcome<BridgeConfig>.Failed($"HTTP {(int)resp.StatusCode}");
