@@ -144,7 +144,7 @@ public sealed class BridgeSseClient : ILocalDisplayFeed, IDisposable
         {
             // Сменившийся серт — не просто разрыв: нужна новая сверка кода.
             if (LanTls.CertChangeIn(ex) is not null)
-                _log.Warn("bridge-sse", $"сертификат моста сменился — нужна новая сверка кода");
+                _log.Warn("bridge-sse", "сертификат моста сменился — нужна новая сверка кода");
             else
                 _log.Debug("bridge-sse", $"соединение не вышло: {ex.GetType().Name}: {ex.Message}");
         }

@@ -39,7 +39,7 @@ public sealed class CustomerMonitorClient(
     {
         if (!_enabled())
         {
-            _log.Info("customer-monitor", "живой канал на контуре Яндекса пока недоступен (Ф4в) — облачного запасного пути нет");
+            _log.Info("customer-monitor", "живой канал на контуре Яндекса пока недоступен — облачного запасного пути нет");
             return;
         }
 
