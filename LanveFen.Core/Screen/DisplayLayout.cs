@@ -5,13 +5,13 @@ using LanveFen.Feed;
 
 namespace LanveFen.Screen;
 
-/// <summary>A monitor's rectangle in whole pixels. A plain value the Avalonia layer fills from its
+/// <summary>A monitor's rectangle in whole pixels. A plain value the WPF layer fills from its
 /// own <c>Screen</c>, so <see cref="DisplayLayout.PickMonitor"/> stays testable without a display.</summary>
 public sealed record MonitorInfo(string DeviceName, int X, int Y, int Width, int Height, bool Primary);
 
 /// <summary>
 /// The board's look and the decisions that are not pixels: the idle text, the sizes and colours,
-/// where the total sits, the transport the dot reports, and which monitor is chosen. The Avalonia
+/// where the total sits, the transport the dot reports, and which monitor is chosen. The WPF
 /// layer only arranges text and reads its own screens.
 /// </summary>
 public static class DisplayLayout
