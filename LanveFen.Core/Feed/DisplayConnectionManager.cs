@@ -37,7 +37,7 @@ public sealed class DisplayConnectionManager : IAsyncDisposable
     public TimeSpan RetryInterval { get; }
     public bool Running { get { lock (_gate) return _running; } }
 
-    public void Start(string locationId, DisplayBridgeEndpoint endpoint)
+    public void Start(string locationId, DisplayBridgeEndpoint? endpoint)
     {
         CancellationTokenSource loop;
         lock (_gate)
@@ -63,7 +63,7 @@ public sealed class DisplayConnectionManager : IAsyncDisposable
 
     // Новые параметры моста: рвём соединение и сразу начинаем новый раунд, не дожидаясь интервала.
     // Остановленный менеджер не запускается — только запоминает параметры.
-    public void UpdateBridge(DisplayBridgeEndpoint endpoint)
+    public void UpdateBridge(DisplayBridgeEndpoint? endpoint)
     {
         lock (_gate) _endpoint = endpoint;
         _bridge.Disconnect();
@@ -97,7 +97,7 @@ public sealed class DisplayConnectionManager : IAsyncDisposable
         if (lines is not null) Lines.Value = lines;
     }
 
-    private void OnCloudLines(IReadOnlyList<string>? lines)
+    private void OnCloudLines(IReadOnlyList<string> lines)
     {
         if (Transport.Value == Feed.Transport.Cloud) Lines.Value = lines;
     }
